@@ -2,19 +2,6 @@ using Velopack;
 
 namespace VoiceInput.Windows;
 
-internal enum UpdateState
-{
-    Idle,
-    Checking,
-    UpToDate,
-    UpdateAvailable,
-    Downloading,
-    Error,
-    NotInstalled,
-    /// <summary>Microsoft Store owns versioning (no in-app self-updates).</summary>
-    StoreManaged
-}
-
 internal sealed record UpdateStatus(
     UpdateState State,
     string? Version = null,

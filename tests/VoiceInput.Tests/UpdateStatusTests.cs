@@ -1,0 +1,8 @@
+using VoiceInput.Windows;
+using Xunit;
+
+namespace VoiceInput.Tests;
+
+public sealed class UpdateStatusTests
+{
+}
