@@ -1,4 +1,5 @@
 using NAudio.Wave;
+using WaveIn = NAudio.Wave.WaveInEvent;
 
 namespace VoiceInput.Windows;
 

@@ -83,6 +83,19 @@ public partial class ResultWindow : Window
         TryDragMove();
     }
 
+    private static T? FindAncestor<T>(DependencyObject? element)
+        where T : DependencyObject
+    {
+        while (element is not null and not T)
+        {
+            element = element is Visual or System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(element)
+                : LogicalTreeHelper.GetParent(element);
+        }
+
+        return element as T;
+    }
+
     /// <summary>
     /// DragMove throws when the left button is no longer down; afterwards the card is pulled back
     /// inside the work area.

@@ -13,7 +13,7 @@ internal static class UninstallCleanup
     {
         AutoStart.Set(false);
 
-        if (!TypewaveUserData.HasRemovableData())
+        if (!PeltevelUserData.HasRemovableData())
         {
             return;
         }
@@ -32,6 +32,6 @@ internal static class UninstallCleanup
             return;
         }
 
-        TypewaveUserData.DeleteAll();
+        PeltevelUserData.DeleteAll();
     }
 }

@@ -35,7 +35,7 @@ internal sealed class UpdateService
         IsStorePackaged = PackageIdentity.IsPackaged;
         if (!IsStorePackaged)
         {
-            _manager = new UpdateManager("https://releases.voiceapp.example/windows");
+            _manager = new UpdateManager(AppVersion.UpdateFeedUrl);
         }
 
         // Initial status: StoreManaged for packaged apps, Idle when installed by Setup, otherwise

@@ -1,8 +1,0 @@
-using VoiceInput.Windows;
-using Xunit;
-
-namespace VoiceInput.Tests;
-
-public sealed class UpdateStatusTests
-{
-}
