@@ -1,4 +1,6 @@
 using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Forms;
 using System.Windows.Media;
 using VoiceInput.Core;
 using WpfColor = System.Windows.Media.Color;
