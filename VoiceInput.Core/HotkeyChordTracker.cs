@@ -81,5 +81,6 @@ public sealed class HotkeyChordTracker
     /// The chord's own keys are kept from the focused program, so Ctrl + Space types no space and
     /// Win opens no Start menu; Ctrl, Alt and Shift always pass so no program sees one stuck.
     /// </summary>
-    private static bool Swallows(int key) => key is not (HotkeyBinding.VkControl or HotkeyBinding.VkAlt or HotkeyBinding.VkShift);
+    private static bool Swallows(int key)
+        => key is not (HotkeyBinding.VkControl or HotkeyBinding.VkAlt or HotkeyBinding.VkShift);
 }

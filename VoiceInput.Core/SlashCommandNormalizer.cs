@@ -95,7 +95,8 @@ public static partial class SlashCommandNormalizer
             var first = tokens[i];
             string replacement;
             int count;
-            var phrase = phrases.FirstOrDefault(p => (!p.StartOnly || (atStart && i == 0)) && MatchesAt(keys, i, p.Words));
+            var phrase = phrases.FirstOrDefault(
+                p => (!p.StartOnly || (atStart && i == 0)) && MatchesAt(keys, i, p.Words));
             if (phrase is not null)
             {
                 count = phrase.Words.Length;
