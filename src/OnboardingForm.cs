@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Windows.Forms;
 using VoiceInput.Core;
 
 namespace VoiceInput.Windows;
