@@ -69,9 +69,12 @@ public static class AgentRouting
         text = Regex.Replace(text, @"\s+", " ").Trim();
         if (text.Length <= maxChars) return text;
 
+        // A sentence ends at a mark followed by a space, so the dot inside "a.txt" is not one.
+        for (int i = maxChars - 1; i > 0; i--)
+        {
+            if (text[i] is '.' or '!' or '?' && text[i + 1] == ' ') return text[..(i + 1)];
+        }
         string cut = text[..maxChars];
-        int sentenceEnd = cut.LastIndexOfAny(['.', '!', '?']);
-        if (sentenceEnd > 0) return cut[..(sentenceEnd + 1)];
         int space = cut.LastIndexOf(' ');
         return (space > 0 ? cut[..space] : cut) + "...";
     }
