@@ -20,6 +20,7 @@ var app = builder.Build();
 app.UseWebSockets();
 app.MapServiceRoutes();
 app.MapLiveRoutes();
+app.MapChatCompletions();
 
 var state = app.Services.GetRequiredService<ServiceState>();
 app.Lifetime.ApplicationStarted.Register(() =>
