@@ -123,12 +123,10 @@ internal sealed class TranscriptionSession
     {
         await foreach (var chunk in _chunks.Reader.ReadAllAsync(_cancellation.Token))
         {
-            // After a failure the rest is drained untranscribed, so no text follows a gap; the
-            // files stay pending until a cancel, or are deleted here once the session is done.
+            // After a failure the rest is drained untranscribed, so no text follows a gap.
             if (_failure is not null)
             {
-                TryDelete(chunk.Path);
-                _pendingPaths.TryRemove(chunk.Path, out _);
+                Forget(chunk.Path);
                 continue;
             }
             try
@@ -143,8 +141,7 @@ internal sealed class TranscriptionSession
 
                 LatencyLog.Append(result.Timing, chunk.AudioBytes, chunk.DurationSeconds * 1000);
                 _transcripts.Add(new(chunk.Index, result.Text, chunk.OverlapSeconds));
-                TryDelete(chunk.Path);
-                _pendingPaths.TryRemove(chunk.Path, out _);
+                Forget(chunk.Path);
                 Interlocked.Increment(ref _completedCount);
                 ProgressChanged?.Invoke(CompletedCount, QueuedCount);
             }
@@ -154,9 +151,17 @@ internal sealed class TranscriptionSession
             }
             catch (Exception error)
             {
+                // The audio of a failed chunk cannot be sent again later, so its file goes too.
                 _failure = error;
+                Forget(chunk.Path);
             }
         }
+    }
+
+    private void Forget(string path)
+    {
+        TryDelete(path);
+        _pendingPaths.TryRemove(path, out _);
     }
 
     private static void TryDelete(string path)

@@ -106,7 +106,7 @@ internal sealed class ServiceState
             var week = _usage.Where(entry => entry.At >= since).ToList();
             var words = week.Sum(entry => entry.Words);
             var saved = words / TypingWordsPerMinute - week.Sum(entry => entry.Seconds) / 60;
-            return (words, (int)Math.Round(Math.Max(0, saved)));
+            return (words, (int)Math.Round(Math.Max(0, saved), MidpointRounding.AwayFromZero));
         }
     }
 
