@@ -98,6 +98,18 @@ public sealed class FoundationTests
         Assert.Equal("Could not check for updates.", new UpdateStatus(UpdateState.Error).Describe());
     }
 
+    [Fact]
+    public async Task UpdatesReportNotInstalledOutsideAnInstall()
+    {
+        // As Program.Main does first; a build run from its folder is no Velopack install.
+        Velopack.VelopackApp.Build().Run();
+        var updates = new UpdateService();
+
+        Assert.Equal(UpdateState.NotInstalled, updates.Status.State);
+        Assert.False(updates.CanSelfUpdate);
+        Assert.Null(await updates.CheckAsync());
+    }
+
     [Theory]
     [InlineData("Wow.exe", null, true)]
     [InlineData("WowClassic", "", true)]

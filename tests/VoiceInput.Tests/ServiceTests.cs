@@ -20,6 +20,38 @@ public sealed class ServiceTests : IDisposable
 
     public void Dispose() => Directory.Delete(_directory, true);
 
+    /// <summary>
+    /// The browser is xdg-open's $BROWSER, here curl following the service's redirect back to the
+    /// loopback callback, as a browser would after the user approves.
+    /// </summary>
+    [Fact]
+    public async Task ConnectorRedeemsTheApprovedCodeWithItsVerifier()
+    {
+        string? challenge = null;
+        using var service = new FakeService(async context =>
+        {
+            if (context.Request.Url!.AbsolutePath == "/desktop/connect")
+            {
+                var query = context.Request.QueryString;
+                challenge = query["code_challenge"];
+                context.Response.Redirect($"{query["redirect_uri"]}?code=approved&state={Uri.EscapeDataString(query["state"]!)}");
+                return;
+            }
+
+            var exchange = JsonDocument.Parse(await new StreamReader(context.Request.InputStream).ReadToEndAsync()).RootElement;
+            var hash = Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(
+                Encoding.ASCII.GetBytes(exchange.GetProperty("codeVerifier").GetString()!))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            await (exchange.GetProperty("code").GetString() == "approved" && hash == challenge
+                ? FakeService.ReplyAsync(context, 200, new { accessToken = "connected-token" })
+                : FakeService.ReplyAsync(context, 400, new { error = "The code could not be redeemed." }));
+        });
+        Environment.SetEnvironmentVariable("BROWSER", "curl -s -L -o /dev/null");
+
+        var token = await new DesktopAccountConnector().ConnectAsync(service.BaseUrl);
+
+        Assert.Equal("connected-token", token);
+    }
+
     [Theory]
     [InlineData(nameof(VoiceAction.Transcribe), "false")]
     [InlineData(nameof(VoiceAction.Translate), "true")]
