@@ -167,6 +167,38 @@ public sealed class LocalDictationTests : IDisposable
         }
     }
 
+    [Fact]
+    public async Task SessionWithoutALoadedModelKeepsThePartialTextAndNeverQueuesAnEmptyChunk()
+    {
+        using var service = new LocalTranscriptionService();
+        var session = new LocalTranscriptionSession(service, "");
+        var empty = Chunk(0, audioBytes: 0);
+        session.QueueChunk(empty);
+        Assert.False(File.Exists(empty.Path));
+        Assert.Equal(0, session.QueuedCount);
+
+        session.QueueChunk(Chunk(1, audioBytes: 32_000));
+        var error = await Assert.ThrowsAsync<LongTranscriptionException>(session.CompleteAsync);
+
+        Assert.Equal("", error.PartialText);
+        Assert.IsType<InvalidOperationException>(error.InnerException);
+        Assert.Equal((1, 0), (session.QueuedCount, session.CompletedCount));
+    }
+
+    [Fact]
+    public async Task CancelDeletesTheChunksItNeverTranscribed()
+    {
+        using var service = new LocalTranscriptionService();
+        var session = new LocalTranscriptionSession(service, "en", translate: true);
+        var chunks = Enumerable.Range(0, 3).Select(i => Chunk(i, audioBytes: 32_000)).ToList();
+        chunks.ForEach(session.QueueChunk);
+
+        await session.CancelAsync();
+
+        Assert.All(chunks, chunk => Assert.False(File.Exists(chunk.Path)));
+        Assert.Throws<InvalidOperationException>(() => session.QueueChunk(Chunk(3, audioBytes: 32_000)));
+    }
+
     private static byte[] MakePack()
     {
         using var buffer = new MemoryStream();
@@ -179,6 +211,14 @@ public sealed class LocalDictationTests : IDisposable
             }
         }
         return buffer.ToArray();
+    }
+
+    private RecordedAudioChunk Chunk(int index, long audioBytes)
+    {
+        Directory.CreateDirectory(_root);
+        var path = Path.Combine(_root, $"chunk-{index}.wav");
+        File.WriteAllBytes(path, new byte[44 + audioBytes]);
+        return new RecordedAudioChunk(index, path, audioBytes, audioBytes / 32_000d, 0);
     }
 
     private async Task ServeAsync()
