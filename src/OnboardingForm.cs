@@ -6,7 +6,7 @@ namespace VoiceInput.Windows;
 
 internal sealed class OnboardingForm : Form
 {
-    private const string WebsiteUrl = "https://voice-app.example";
+    private readonly string _websiteUrl;
     private readonly VoiceInputApiClient _api = new();
     private readonly DesktopAccountConnector _connector = new();
     private readonly CancellationTokenSource _lifetime = new();
@@ -19,8 +19,9 @@ internal sealed class OnboardingForm : Form
     private bool _settingConnectedToken;
     public string AccessToken => _verifiedToken;
 
-    public OnboardingForm()
+    public OnboardingForm(string websiteUrl)
     {
+        _websiteUrl = websiteUrl;
         Text = "Welcome to Peltevel";
         Icon = AppIcons.Brand();
         FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -67,8 +68,8 @@ internal sealed class OnboardingForm : Form
         {
             // The connector's token is checked with the server before it is accepted, and a failed
             // check goes to the error message.
-            var token = await _connector.ConnectAsync(WebsiteUrl, _lifetime.Token);
-            var status = await _api.VerifyAccessAsync(WebsiteUrl, token, _lifetime.Token);
+            var token = await _connector.ConnectAsync(_websiteUrl, _lifetime.Token);
+            var status = await _api.VerifyAccessAsync(_websiteUrl, token, _lifetime.Token);
             if (!status.Valid) throw new InvalidOperationException("The new account connection could not be verified.");
             // The flag is raised around the assignment so the TextChanged handler does not wipe
             // the token that was just verified.
@@ -95,7 +96,7 @@ internal sealed class OnboardingForm : Form
             // The trimmed text is both the value tested and the value saved, so spaces around a
             // pasted token are ignored.
             var token = _tokenBox.Text.Trim();
-            var status = await _api.VerifyAccessAsync(WebsiteUrl, token, _lifetime.Token);
+            var status = await _api.VerifyAccessAsync(_websiteUrl, token, _lifetime.Token);
             if (!status.Valid) throw new InvalidOperationException("The server could not verify this token.");
             _verifiedToken = token;
             SetStatus("Connected successfully", Color.SeaGreen);

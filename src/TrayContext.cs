@@ -642,7 +642,7 @@ namespace VoiceInput.Windows
                 return true;
             }
 
-            using var window = new OnboardingForm
+            using var window = new OnboardingForm(_settings.ApiBaseUrl)
             {
                 TopMost = true
             };
