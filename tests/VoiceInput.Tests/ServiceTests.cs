@@ -169,6 +169,12 @@ public sealed class ServiceTests : IDisposable
         await live.StartAsync();
         var result = await live.CompleteAsync();
         await live.CancelAsync();
+        // The usage report is sent without being awaited: wait for it, then a little longer for a
+        // second one that must not come.
+        for (var i = 0; i < 100 && usage.IsEmpty; i++)
+        {
+            await Task.Delay(50);
+        }
         await Task.Delay(300);
 
         Assert.Equal("hello world", result.Text);
