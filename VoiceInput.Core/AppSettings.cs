@@ -82,8 +82,11 @@ public sealed class AppSettings
 
     public bool LiveSmartEnabled { get; set; }
 
-    /// <summary>The language codes Live transcription listens for, e.g. ["en", "de"].</summary>
-    public string[] GeminiLanguageCodes { get; set; } = [];
+    /// <summary>
+    /// The language codes Live transcription listens for, e.g. ["en", "de"]; empty lets the service
+    /// detect it. Null only in files from before the setting (GeminiLanguages.Migrate).
+    /// </summary>
+    public string[]? GeminiLanguageCodes { get; set; }
 
     public LocalComputeDevice LocalComputeDevice { get; set; } = LocalComputeDevice.Cpu;
 

@@ -27,15 +27,12 @@ public static class GeminiLanguages
             .ToArray();
 
     /// <summary>
-    /// Settings from before Live languages carry only Language: a user who chose one language for
-    /// dictation gets it for Live too. Saved codes are normalized.
+    /// Settings from before Live languages carry only Language (the codes read back null): a user
+    /// who chose one language for dictation gets it for Live too. Saved codes are normalized, and
+    /// a saved empty list stays empty, so Live keeps detecting the language.
     /// </summary>
     public static void Migrate(AppSettings settings)
     {
-        settings.GeminiLanguageCodes = Normalize(settings.GeminiLanguageCodes);
-        if (settings.GeminiLanguageCodes.Length == 0 && !string.IsNullOrWhiteSpace(settings.Language))
-        {
-            settings.GeminiLanguageCodes = Normalize([settings.Language]);
-        }
+        settings.GeminiLanguageCodes = Normalize(settings.GeminiLanguageCodes ?? [settings.Language]);
     }
 }

@@ -85,10 +85,6 @@ public sealed class HotkeyCaptureSession
     /// <summary>Set when the capture finishes with keys; null while capturing or when cancelled.</summary>
     public HotkeyValidation? Validation { get; private set; }
 
-    /// <summary>The new shortcut once finished and valid, otherwise null.</summary>
-    public HotkeyBinding? Binding =>
-        IsFinished && !IsCancelled && Validation?.IsValid == true ? HotkeyBinding.FromKeys(_recorded) : null;
-
     public void OnKey(int virtualKey, bool pressed)
     {
         if (IsFinished)

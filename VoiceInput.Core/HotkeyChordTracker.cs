@@ -23,6 +23,12 @@ public sealed class HotkeyChordTracker
     private readonly HotkeyBinding _binding;
     /// <summary>Keys seen going down and not yet up: the chord's keys and any modifier.</summary>
     private readonly HashSet<int> _down = [];
+    /// <summary>
+    /// Keys whose key-down the hook kept from the system, which therefore reads them as up. Every
+    /// other key in _down is checked against the system's key state, so a key-up the hook missed
+    /// (Win + L locks the screen before Win comes up) does not leave the key held for good.
+    /// </summary>
+    private readonly HashSet<int> _swallowed = [];
 
     public HotkeyChordTracker(HotkeyBinding binding)
     {
@@ -47,33 +53,45 @@ public sealed class HotkeyChordTracker
         if (!isKeyDown)
         {
             _down.Remove(key);
+            _swallowed.Remove(key);
             if (!Active || !bound)
                 return new(HotkeyChordEvent.None, false);
             Active = false;
             return new(HotkeyChordEvent.Released, Swallows(key));
         }
 
+        _down.RemoveWhere(k => !_swallowed.Contains(k) && !isPhysicallyDown(k));
         _down.Add(key);
         if (Active)
-            return new(HotkeyChordEvent.None, bound && Swallows(key));
+            return Down(HotkeyChordEvent.None, bound && Swallows(key));
         if (!bound || !_binding.Keys.All(k => _down.Contains(k) || isPhysicallyDown(k))
             || _down.Any(k => HotkeyBinding.IsModifier(k) && !_binding.Keys.Contains(k)))
             return new(HotkeyChordEvent.None, false);
 
         Active = true;
-        return new(HotkeyChordEvent.Pressed, Swallows(key));
+        return Down(HotkeyChordEvent.Pressed, Swallows(key));
+
+        HotkeyChordOutcome Down(HotkeyChordEvent chordEvent, bool swallow)
+        {
+            if (swallow)
+                _swallowed.Add(key);
+            return new(chordEvent, swallow);
+        }
     }
 
     /// <summary>
     /// The timer's check for a key-up the hook never saw. A swallowed key never reaches the
-    /// system's key state, so for those the hook's own record counts as down too.
+    /// system's key state, so for those the hook's own record counts as down too, until the chord
+    /// is found broken: then their key-ups may have been missed as well, and they are forgotten.
     /// </summary>
     public HotkeyChordOutcome Sync(Func<int, bool> isPhysicallyDown)
     {
-        _down.RemoveWhere(k => !Swallows(k) && !isPhysicallyDown(k));
+        _down.RemoveWhere(k => !_swallowed.Contains(k) && !isPhysicallyDown(k));
         if (!Active || _binding.Keys.All(k => isPhysicallyDown(k) || _down.Contains(k)))
             return new(HotkeyChordEvent.None, false);
         Active = false;
+        _down.ExceptWith(_swallowed);
+        _swallowed.Clear();
         return new(HotkeyChordEvent.Released, false);
     }
 

@@ -31,8 +31,9 @@ internal static class ShortcutGuideForm
         try
         {
             window = new PracticeGuideWindow(dictate, translate);
-            // Closing ends the tour: from then on recordings are ordinary ones again.
-            window.Closed += (_, _) =>
+            // Closing ends the tour: from then on recordings are ordinary ones again. It is cleared
+            // on Closing, ahead of TrayContext's handler, which asks whether a guide is still open.
+            window.Closing += (_, _) =>
             {
                 if (Active == window)
                 {

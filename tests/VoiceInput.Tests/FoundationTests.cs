@@ -59,9 +59,13 @@ public sealed class FoundationTests
         Assert.Equal(["en", "pt-BR"], GeminiLanguages.Normalize([" en ", "pt-br", "EN", "??", ""]));
         Assert.Empty(GeminiLanguages.Normalize(null));
 
+        // A file from before Live languages seeds them from Language; a saved empty list stays.
         var settings = new AppSettings { Language = "de" };
         GeminiLanguages.Migrate(settings);
         Assert.Equal(["de"], settings.GeminiLanguageCodes);
+        settings.GeminiLanguageCodes = [];
+        GeminiLanguages.Migrate(settings);
+        Assert.Empty(settings.GeminiLanguageCodes);
     }
 
     [Fact]

@@ -42,7 +42,7 @@ public sealed class InputLogicTests
         Assert.Null(HotkeyBinding.ResolveGameChat([0x5B, 0x12], dictate, translate));
         Assert.Null(HotkeyBinding.ResolveGameChat([], dictate, translate));
         Assert.Equal("Ctrl + Enter", HotkeyBinding.ResolveGameChat([0x11, 0x0D], dictate, translate)!.Label);
-        Assert.Same(HotkeyBinding.DefaultAgent, HotkeyBinding.FromKeys([]) ?? HotkeyBinding.DefaultAgent);
+        Assert.Null(HotkeyBinding.FromKeys([]));
     }
 
     [Fact]
@@ -50,20 +50,22 @@ public sealed class InputLogicTests
     {
         var tracker = new HotkeyChordTracker(HotkeyBinding.FromKeys([0x11, 0x10, Space])!);
         Func<int, bool> nothingHeld = _ => false;
+        // Keys passed on to the system read as down there; a swallowed Space does not.
+        Func<int, bool> ctrlShiftHeld = k => k is 0x11 or 0x10;
 
         Assert.Equal(new(HotkeyChordEvent.None, false), tracker.OnKey(LeftCtrl, true, nothingHeld));
-        Assert.Equal(new(HotkeyChordEvent.None, false), tracker.OnKey(LeftShift, true, nothingHeld));
-        Assert.Equal(new(HotkeyChordEvent.Pressed, true), tracker.OnKey(Space, true, nothingHeld));
-        Assert.Equal(new(HotkeyChordEvent.None, true), tracker.OnKey(Space, true, nothingHeld));
-        Assert.Equal(new(HotkeyChordEvent.Released, false), tracker.OnKey(LeftShift, false, nothingHeld));
+        Assert.Equal(new(HotkeyChordEvent.None, false), tracker.OnKey(LeftShift, true, k => k == 0x11));
+        Assert.Equal(new(HotkeyChordEvent.Pressed, true), tracker.OnKey(Space, true, ctrlShiftHeld));
+        Assert.Equal(new(HotkeyChordEvent.None, true), tracker.OnKey(Space, true, ctrlShiftHeld));
+        Assert.Equal(new(HotkeyChordEvent.Released, false), tracker.OnKey(LeftShift, false, ctrlShiftHeld));
         Assert.False(tracker.Active);
-        Assert.Equal(new(HotkeyChordEvent.None, false), tracker.OnKey(Space, false, nothingHeld));
+        Assert.Equal(new(HotkeyChordEvent.None, false), tracker.OnKey(Space, false, k => k == 0x11));
 
         // Another modifier held keeps the chord from firing.
         var withAlt = new HotkeyChordTracker(HotkeyBinding.FromKeys([0x11, KeyV])!);
         withAlt.OnKey(LeftAlt, true, nothingHeld);
-        withAlt.OnKey(LeftCtrl, true, nothingHeld);
-        Assert.Equal(HotkeyChordEvent.None, withAlt.OnKey(KeyV, true, nothingHeld).Event);
+        withAlt.OnKey(LeftCtrl, true, k => k == 0x12);
+        Assert.Equal(HotkeyChordEvent.None, withAlt.OnKey(KeyV, true, k => k is 0x12 or 0x11).Event);
 
         // Ctrl went down before the hook saw it; a key-up the hook missed is found by Sync.
         var ctrlV = new HotkeyChordTracker(HotkeyBinding.FromKeys([0x11, KeyV])!);
@@ -72,6 +74,15 @@ public sealed class InputLogicTests
         Assert.Equal(HotkeyChordEvent.None, ctrlV.Sync(physical.Contains).Event);
         physical.Clear();
         Assert.Equal(HotkeyChordEvent.Released, ctrlV.Sync(physical.Contains).Event);
+        // The swallowed V-up may have been missed too: Ctrl alone does not fire it again.
+        Assert.Equal(HotkeyChordEvent.None, ctrlV.OnKey(LeftCtrl, true, nothingHeld).Event);
+
+        // Win + L locks the screen before the hook sees Win come up; Alt alone later must not
+        // complete Alt + Win.
+        var altWin = new HotkeyChordTracker(HotkeyBinding.DefaultTranslate);
+        altWin.OnKey(0x5B, true, nothingHeld);
+        altWin.OnKey(0x4C, true, nothingHeld);
+        Assert.Equal(HotkeyChordEvent.None, altWin.OnKey(LeftAlt, true, nothingHeld).Event);
     }
 
     [Theory]
@@ -100,7 +111,8 @@ public sealed class InputLogicTests
         Assert.Equal("Ctrl + V", session.Label);
         session.OnKey(LeftCtrl, false);
         Assert.True(session.IsFinished);
-        Assert.Equal("Ctrl + V", session.Binding!.Label);
+        Assert.Equal([0x11, KeyV], session.Keys);
+        Assert.True(session.Validation!.IsValid);
 
         var clash = new HotkeyCaptureSession(keys => HotkeyValidation.Check(keys, [("Dictate", HotkeyBinding.Default)]));
         clash.OnKey(RightWin, true);
@@ -108,7 +120,7 @@ public sealed class InputLogicTests
         clash.OnKey(RightWin, false);
         clash.OnKey(LeftCtrl, false);
         Assert.Equal("Ctrl + Win is already used for Dictate.", clash.Validation!.Message);
-        Assert.Null(clash.Binding);
+        Assert.False(clash.Validation.IsValid);
 
         var escaped = new HotkeyCaptureSession();
         escaped.OnKey(0x1B, true);

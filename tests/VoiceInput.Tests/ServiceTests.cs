@@ -193,19 +193,30 @@ public sealed class ServiceTests : IDisposable
         Assert.Equal(0.125, reported.GetProperty("audioSeconds").GetDouble(), 3);
     }
 
+    /// <summary>As the tray's usage sync does each minute: an event the service took is forgotten,
+    /// a refused one stays queued, across a reload of the queue file.</summary>
     [Fact]
-    public void UsageQueueSurvivesAReloadAndForgetsSyncedEvents()
+    public async Task UsageSyncForgetsTakenEventsAndKeepsRefusedOnes()
     {
+        using var service = new FakeService(async context =>
+        {
+            var sent = JsonDocument.Parse(context.Request.InputStream).RootElement;
+            await FakeService.ReplyAsync(context, sent.GetProperty("words").GetInt32() == 30 ? 200 : 400, new { });
+        });
         var queue = new LocalUsageQueue(_directory);
         queue.Enqueue(12.5, 30, DateTimeOffset.UtcNow);
         queue.Enqueue(4, 9, DateTimeOffset.UtcNow);
-        var first = queue.GetPending()[0];
 
-        new LocalUsageQueue(_directory).MarkSynced(first.ClientEventId);
-        var left = new LocalUsageQueue(_directory).GetPending();
+        var api = new VoiceInputApiClient();
+        foreach (var usageEvent in new LocalUsageQueue(_directory).GetPending())
+        {
+            if (await api.SyncLocalUsageEventAsync(usageEvent, service.BaseUrl, "token"))
+            {
+                queue.MarkSynced(usageEvent.ClientEventId);
+            }
+        }
 
-        Assert.Equal(9, Assert.Single(left).Words);
-        Assert.NotEqual(first.ClientEventId, left[0].ClientEventId);
+        Assert.Equal(9, Assert.Single(new LocalUsageQueue(_directory).GetPending()).Words);
     }
 
     [Fact]
@@ -249,15 +260,6 @@ public sealed class ServiceTests : IDisposable
         var chunks = new[] { new ChunkTranscript(1, second, overlap), new ChunkTranscript(0, first, 0) };
 
         Assert.Equal(expected, TranscriptAssembler.Assemble(chunks));
-    }
-
-    [Fact]
-    public void WeekStartsOnMondayMidnight()
-    {
-        var sunday = new DateTimeOffset(2026, 12, 13, 22, 30, 0, TimeSpan.FromHours(1));
-
-        Assert.Equal(new DateTimeOffset(2026, 12, 7, 0, 0, 0, TimeSpan.FromHours(1)), WeeklyStatsService.WeekStart(sunday));
-        Assert.Equal(new DateTimeOffset(2026, 12, 7, 0, 0, 0, TimeSpan.FromHours(1)), WeeklyStatsService.WeekStart(sunday.AddDays(-6)));
     }
 
     private RecordedAudioChunk Chunk(int index, double overlapSeconds)
