@@ -14,6 +14,10 @@ namespace VoiceInput.Core;
 /// </summary>
 public static class LocalLicense
 {
+    /// <summary>
+    /// SubjectPublicKeyInfo, base64. The pair was made only to embed this public half; the private
+    /// half was destroyed when it was made and is nowhere in this project.
+    /// </summary>
     private const string ServicePublicKey =
         "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEgOdcy3ekAKSRxnhjsW/dQKvwpNqqVFjpAdfm9u0/S7uSpYQYqmA3DqLko2ZLC+dQqsSYB+BLSAvNX3PzeDZ9ww==";
 

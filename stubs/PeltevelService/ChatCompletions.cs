@@ -38,7 +38,6 @@ internal static class ChatCompletions
 
         JsonNode? request = await JsonNode.ParseAsync(http.Request.Body);
         string model = request?["model"]?.GetValue<string>() ?? "agent";
-        bool stream = request?["stream"]?.GetValue<bool>() ?? false;
         var (text, toolName, toolArguments) = Reply(request);
 
         string id = "chatcmpl-" + Guid.NewGuid().ToString("N");
@@ -54,24 +53,6 @@ internal static class ChatCompletions
                 ["function"] = new JsonObject { ["name"] = toolName, ["arguments"] = toolArguments },
             },
         };
-
-        if (!stream)
-        {
-            var message = new JsonObject { ["role"] = "assistant", ["content"] = text };
-            if (toolCalls != null) message["tool_calls"] = toolCalls;
-            await http.Response.WriteAsync(new JsonObject
-            {
-                ["id"] = id,
-                ["object"] = "chat.completion",
-                ["created"] = created,
-                ["model"] = model,
-                ["choices"] = new JsonArray
-                {
-                    new JsonObject { ["index"] = 0, ["message"] = message, ["finish_reason"] = finish },
-                },
-            }.ToJsonString());
-            return;
-        }
 
         http.Response.ContentType = "text/event-stream";
         async Task Send(JsonObject delta, string? finishReason)

@@ -26,6 +26,12 @@ public sealed class AgentTests
         await WaitFor(() => host.Status == AgentStatus.Off);
         Assert.Null(host.Backend);
 
+        // A machine that already holds the OpenCode binary (see the README) would start it instead.
+        if (File.Exists(new OpenCodeBackend(PeltevelUserData.LocalDirectory).BinaryPath))
+        {
+            return;
+        }
+
         // Nothing listens on the release address, so the download fails as a connection problem.
         OpenCodeBackend.ReleaseBaseUrl = "http://127.0.0.1:" + ClosedPort() + "/";
         settings.AgentEnabled = true;
