@@ -129,8 +129,10 @@ internal static class TextInserter
         }
 
         // Run off the UI thread with a time limit: a hung target would otherwise freeze dictation.
+        // The limit stays under the low-level keyboard hook's timeout (about 300 ms), because the
+        // hotkey hook runs on this thread and Windows drops a hook that keeps timing out.
         var query = Task.Run(IsFocusedElementEditable);
-        return query.Wait(TimeSpan.FromSeconds(1)) && query.Result;
+        return query.Wait(TimeSpan.FromMilliseconds(250)) && query.Result;
     }
 
     private static bool IsFocusedElementEditable()
