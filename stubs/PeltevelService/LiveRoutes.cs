@@ -1,3 +1,5 @@
+// Part of the stand-in for the Peltevel web service (see Program.cs): the Live token and the Live
+// WebSocket, in the messages that LiveTranscriptionSession sends and reads.
 using System.Diagnostics;
 using System.Net.WebSockets;
 using System.Text;

@@ -1,3 +1,5 @@
+// Part of the stand-in for the Peltevel web service (see Program.cs): the account, desktop
+// connection, transcription, usage, weekly stats and Local license routes.
 using System.Diagnostics;
 
 namespace PeltevelService;

@@ -1,3 +1,4 @@
+// Part of the stand-in for the Peltevel web service (see Program.cs): its in-memory state.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;

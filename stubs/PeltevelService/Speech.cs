@@ -1,3 +1,5 @@
+// Part of the stand-in for the Peltevel web service (see Program.cs): speech recognition handed on
+// to Debian's pocketsphinx.
 using System.Buffers.Binary;
 using System.Diagnostics;
 
