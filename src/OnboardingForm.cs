@@ -6,6 +6,7 @@ namespace VoiceInput.Windows;
 
 internal sealed class OnboardingForm : Form
 {
+    private const string WebsiteUrl = "https://voice-app.example";
     private readonly string _websiteUrl;
     private readonly VoiceInputApiClient _api = new();
     private readonly DesktopAccountConnector _connector = new();
@@ -21,7 +22,7 @@ internal sealed class OnboardingForm : Form
 
     public OnboardingForm(string websiteUrl)
     {
-        _websiteUrl = websiteUrl;
+        _websiteUrl = string.IsNullOrWhiteSpace(websiteUrl) ? WebsiteUrl : websiteUrl;
         Text = "Welcome to Peltevel";
         Icon = AppIcons.Brand();
         FormBorderStyle = FormBorderStyle.FixedDialog;

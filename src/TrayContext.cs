@@ -2358,7 +2358,7 @@ namespace VoiceInput.Windows
                 {
                     // Only messages with this phrase get the pricing dialog. Any other block
                     // reason is a balloon.
-                    if (licenseBlock.Contains("upgrade your plan", StringComparison.OrdinalIgnoreCase))
+                    if (licenseBlock.Contains("Open pricing", StringComparison.OrdinalIgnoreCase))
                     {
                         OfferPlanUpgrade(licenseBlock);
                     }

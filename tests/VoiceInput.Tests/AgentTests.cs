@@ -97,6 +97,8 @@ public sealed class AgentTests
                 return false;
             }
             lock (posts) posts.Add(path + " " + new StreamReader(ctx.Request.InputStream).ReadToEnd());
+            // Each call opens a new connection, as after the server has closed an idle one.
+            ctx.Response.KeepAlive = false;
             if (path == "/session") ctx.Response.OutputStream.Write("{\"id\":\"ses_1\"}"u8);
             return true;
         });
@@ -154,7 +156,11 @@ public sealed class AgentTests
         await WaitFor(() => { lock (events) return events.OfType<AgentError>().Count() == 2; });
         Assert.Single(events.OfType<AgentCompleted>());
         await backend.RespondToPermissionAsync("per_1", AgentPermissionDecision.AllowAlways);
-        await backend.RespondToQuestionAsync("que_1", [["A"]], false);
+        // The agent window clears its answer list right after handing it on, unawaited.
+        var answers = new List<IReadOnlyList<string>> { new[] { "A" } };
+        var answered = backend.RespondToQuestionAsync("que_1", answers, false);
+        answers.Clear();
+        await answered;
         await backend.RespondToQuestionAsync("que_2", null, true);
         await backend.ResetSessionAsync();
         Assert.Equal(new[]
