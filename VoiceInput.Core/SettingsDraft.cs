@@ -29,9 +29,9 @@ public sealed class SettingsDraft
 
     /// <summary>
     /// Apply without closing: commits a snapshot of the copy through <paramref name="commit"/> and
-    /// returns whether it took. No commit callback means nothing was applied.
+    /// returns whether it took.
     /// </summary>
-    public bool Apply(Func<AppSettings, bool>? commit) => commit?.Invoke(Copy(Settings)) == true;
+    public bool Apply(Func<AppSettings, bool> commit) => commit(Copy(Settings));
 
     /// <summary>
     /// A deep copy through the same JSON the settings file uses. The plain AccessToken and

@@ -41,9 +41,7 @@ public sealed record AgentForm(string SessionId, string FormId, string Title, IR
 
 /// <summary>
 /// One form field. Type is "string", "number", "integer", "boolean", or "multiselect" (Options
-/// picked several at a time); a field with Options and another type takes one of them. The
-/// limits are checked by FormValidator: MinLength and MaxLength on text, Minimum and Maximum on
-/// numbers.
+/// picked several at a time); a field with Options and another type takes one of them.
 /// </summary>
 public sealed record AgentFormField(
     string Key,
@@ -52,11 +50,7 @@ public sealed record AgentFormField(
     string Type,
     bool? Required,
     IReadOnlyList<AgentOption>? Options,
-    string? Placeholder,
-    int? MinLength = null,
-    int? MaxLength = null,
-    double? Minimum = null,
-    double? Maximum = null);
+    string? Placeholder);
 
 /// <summary>The turn finished; FinalText is the reply's whole text (spoken when that is on).</summary>
 public sealed record AgentCompleted(string SessionId, string FinalText) : AgentEvent(SessionId);

@@ -4,7 +4,7 @@ namespace VoiceInput.Core.Agent;
 
 /// <summary>
 /// Turns what the user typed or clicked on the agent card into a form field's value, and checks
-/// the value against the field's limits before the form is sent.
+/// that a required field has one before the form is sent.
 /// </summary>
 public static class FormValidator
 {
@@ -42,27 +42,13 @@ public static class FormValidator
     }
 
     /// <summary>
-    /// Null when the value is fine, else the message to show. A missing value only fails a
-    /// required field; text is held to MinLength/MaxLength, numbers to Minimum/Maximum. Example:
-    /// Maximum 10 and the value 12 gives "Count must be at most 10.".
+    /// Null when the value is fine, else the message to show: a missing value fails a required
+    /// field. Example: a required "Name" left empty gives "Name is required.".
     /// </summary>
     public static string? ValidateField(AgentFormField field, object? value)
     {
         string name = field.Title ?? field.Key;
         bool missing = value is null || (value is string s && s.Length == 0) || (value is string[] { Length: 0 });
-        if (missing) return field.Required == true ? name + " is required." : null;
-
-        if (value is string text)
-        {
-            if (field.MinLength is int min && text.Length < min) return name + " must be at least " + min + " characters.";
-            if (field.MaxLength is int max && text.Length > max) return name + " must be at most " + max + " characters.";
-        }
-        else if (value is long or double)
-        {
-            double number = Convert.ToDouble(value, CultureInfo.InvariantCulture);
-            if (field.Minimum is double low && number < low) return name + " must be at least " + low.ToString(CultureInfo.InvariantCulture) + ".";
-            if (field.Maximum is double high && number > high) return name + " must be at most " + high.ToString(CultureInfo.InvariantCulture) + ".";
-        }
-        return null;
+        return missing && field.Required == true ? name + " is required." : null;
     }
 }

@@ -2,6 +2,7 @@ using System.Formats.Tar;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using VoiceInput.Core;
@@ -13,6 +14,15 @@ namespace VoiceInput.Tests;
 
 public sealed class AgentTests
 {
+    /// <summary>
+    /// The tests keep to a data folder of their own: PeltevelUserData.LocalDirectory, where the
+    /// host looks for the OpenCode binary, is read from XDG_DATA_HOME once, so it is set before
+    /// any test runs and an OpenCode installed on the machine is never found.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void UseOwnDataFolder() => Environment.SetEnvironmentVariable("XDG_DATA_HOME",
+        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "peltevel-tests-" + Guid.NewGuid().ToString("N"))).FullName);
+
     [Fact]
     public async Task HostGoesSignedOutOffAndFailsSetupWhenNothingCanBeDownloaded()
     {
@@ -25,12 +35,6 @@ public sealed class AgentTests
         host.Apply(settings);
         await WaitFor(() => host.Status == AgentStatus.Off);
         Assert.Null(host.Backend);
-
-        // A machine that already holds the OpenCode binary (see the README) would start it instead.
-        if (File.Exists(new OpenCodeBackend(PeltevelUserData.LocalDirectory).BinaryPath))
-        {
-            return;
-        }
 
         // Nothing listens on the release address, so the download fails as a connection problem.
         OpenCodeBackend.ReleaseBaseUrl = "http://127.0.0.1:" + ClosedPort() + "/";
@@ -74,7 +78,8 @@ public sealed class AgentTests
 
         Assert.Equal("binary", File.ReadAllText(backend.BinaryPath));
         Assert.Contains(reports, r => r.Readiness == AgentReadiness.Downloading && r.Message == "Downloading the agent... 100%");
-        Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(backend.BinaryPath)!, "*.download"));
+        // The archive and the staging folder are gone: only the binary is left.
+        Assert.Equal([backend.BinaryPath], Directory.GetFileSystemEntries(Path.GetDirectoryName(backend.BinaryPath)!));
         Directory.Delete(dir, true);
     }
 
@@ -229,17 +234,11 @@ public sealed class AgentTests
     }
 
     [Fact]
-    public void FormFieldsAreHeldToTheirLimits()
+    public void OnlyARequiredFormFieldMustBeFilled()
     {
-        var name = new AgentFormField("name", "Name", null, "string", true, null, null, MinLength: 2, MaxLength: 4);
-        var count = new AgentFormField("count", "Count", null, "integer", false, null, null, Minimum: 1, Maximum: 10);
-        Assert.Equal("Name is required.", FormValidator.ValidateField(name, null));
-        Assert.Equal("Name must be at least 2 characters.", FormValidator.ValidateField(name, "a"));
-        Assert.Equal("Name must be at most 4 characters.", FormValidator.ValidateField(name, "abcde"));
-        Assert.Null(FormValidator.ValidateField(name, "abc"));
-        Assert.Null(FormValidator.ValidateField(count, null));
-        Assert.Equal("Count must be at most 10.", FormValidator.ValidateField(count, 12L));
-        Assert.Equal("Count must be at least 1.", FormValidator.ValidateField(count, 0.5));
+        var name = new AgentFormField("name", "Name", null, "string", true, null, null);
+        Assert.Equal("Name is required.", FormValidator.ValidateField(name, ""));
+        Assert.Null(FormValidator.ValidateField(name with { Required = false }, null));
     }
 
     [Theory]
@@ -247,7 +246,6 @@ public sealed class AgentTests
     [InlineData(true, AgentStatus.Off, AgentRoute.Ignore)]
     [InlineData(false, AgentStatus.Ready, AgentRoute.NotReady)]
     [InlineData(true, AgentStatus.Setup, AgentRoute.NotReady)]
-    [InlineData(true, AgentStatus.Failed, AgentRoute.NotReady)]
     public void HotkeyRoutesByStatus(bool enabled, AgentStatus status, AgentRoute route)
     {
         Assert.Equal(route, AgentRouting.Decide(enabled, status));

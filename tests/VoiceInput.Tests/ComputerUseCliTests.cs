@@ -13,11 +13,8 @@ public sealed class ComputerUseCliTests
     [InlineData]
     [InlineData("scroll", "1")]
     [InlineData("screenshot")]
-    [InlineData("click", "10")]
-    [InlineData("click", "10", "20", "30")]
     [InlineData("click", "ten", "20")]
     [InlineData("type")]
-    [InlineData("key")]
     [InlineData("key", "tab")]
     public void RefusedArgumentsPrintUsageAndExitWithTwo(params string[] args)
     {

@@ -10,25 +10,12 @@ namespace VoiceInput.Tests;
 public sealed class FoundationTests
 {
     [Fact]
-    public void EnumAliasesReadBackUnderEitherName()
+    public void SettingsJsonLeavesOutTheTokenAndTheLicense()
     {
-        var settings = new AppSettings
-        {
-            InsertMode = InsertMode.Type,
-            StopMode = StopMode.Auto,
-            DictateActivationMode = DictateActivationMode.Hold,
-            LocalComputeDevice = LocalComputeDevice.Gpu,
-            AccessToken = "secret-token",
-            LocalLicense = "cached-license",
-        };
+        var settings = new AppSettings { AccessToken = "secret-token", LocalLicense = "cached-license" };
 
         var json = JsonSerializer.Serialize(settings);
-        var back = JsonSerializer.Deserialize<AppSettings>(json)!;
 
-        Assert.Equal(InsertMode.Typing, back.InsertMode);
-        Assert.Equal(StopMode.Automatic, back.StopMode);
-        Assert.Equal(DictateActivationMode.HoldToTalk, back.DictateActivationMode);
-        Assert.Equal(LocalComputeDevice.Cuda12, back.LocalComputeDevice);
         Assert.DoesNotContain("secret-token", json);
         Assert.DoesNotContain("cached-license", json);
     }

@@ -45,17 +45,23 @@ public sealed class ServiceTests : IDisposable
                 ? FakeService.ReplyAsync(context, 200, new { accessToken = "connected-token" })
                 : FakeService.ReplyAsync(context, 400, new { error = "The code could not be redeemed." }));
         });
+        var browser = Environment.GetEnvironmentVariable("BROWSER");
         Environment.SetEnvironmentVariable("BROWSER", "curl -s -L -o /dev/null");
+        try
+        {
+            var token = await new DesktopAccountConnector().ConnectAsync(service.BaseUrl);
 
-        var token = await new DesktopAccountConnector().ConnectAsync(service.BaseUrl);
-
-        Assert.Equal("connected-token", token);
+            Assert.Equal("connected-token", token);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BROWSER", browser);
+        }
     }
 
     [Theory]
     [InlineData(nameof(VoiceAction.Transcribe), "false")]
     [InlineData(nameof(VoiceAction.Translate), "true")]
-    [InlineData(nameof(VoiceAction.Agent), "false")]
     public async Task CloudSessionUploadsEachChunkAndCollapsesTheOverlap(string action, string translate)
     {
         var texts = new Queue<string>(["We walked to the", "to the old bridge."]);

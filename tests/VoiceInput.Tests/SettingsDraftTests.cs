@@ -37,7 +37,6 @@ public sealed class SettingsDraftTests
         AppSettings? committed = null;
         Assert.True(draft.Apply(settings => { committed = settings; return true; }));
         Assert.False(draft.Apply(_ => false));
-        Assert.False(draft.Apply(null));
 
         // Apply commits a snapshot: edits after it stay in the form.
         draft.Settings.GamepadButtonModifiers[0] = 9;
