@@ -653,6 +653,13 @@ public partial class AgentWindow : Window
                     }
                     _formAnswers[field.Key] = value;
                 }
+                else
+                {
+                    // Text that does not convert, such as "ten" for a number, keeps the field on
+                    // screen too, rather than moving on with no answer.
+                    MessageBox.Show("\"" + typed + "\" is not a valid answer for " + (field.Title ?? field.Key) + ".", "Validation Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
             }
             else if (field.Required == true)
             {

@@ -2,6 +2,7 @@ namespace VoiceInput.Windows;
 
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Runtime.InteropServices;
 using WinFormsApp = System.Windows.Forms.Application;
 
 internal static class AppIcons
@@ -48,7 +49,19 @@ internal static class AppIcons
             graphics.FillRectangle(brush, 11, 25, 10, 3);
         }
         // GetHicon creates an unmanaged icon handle that Icon.FromHandle does not take ownership
-        // of, so each call leaves one handle outstanding.
-        return Icon.FromHandle(bitmap.GetHicon());
+        // of. Clone copies it into an icon that owns and frees its copy, and the original is
+        // destroyed here, so no call leaves a handle outstanding.
+        var handle = bitmap.GetHicon();
+        try
+        {
+            return (Icon)Icon.FromHandle(handle).Clone();
+        }
+        finally
+        {
+            DestroyIcon(handle);
+        }
     }
+
+    [DllImport("user32.dll")]
+    private static extern bool DestroyIcon(nint handle);
 }

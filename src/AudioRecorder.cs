@@ -79,8 +79,7 @@ internal sealed class AudioRecorder : IDisposable
             waveIn.RecordingStopped += OnRecordingStopped;
 
             // The busy check runs only after the device and first file are prepared. If it throws,
-            // CleanUpFailedStart removes them and resets _waveIn, _writer and _currentPath to null
-            // or empty.
+            // CleanUpFailedStart removes them and leaves the running recording's fields alone.
             lock (_sync)
             {
                 if (_waveIn is not null)
@@ -411,9 +410,14 @@ internal sealed class AudioRecorder : IDisposable
     {
         lock (_sync)
         {
-            _waveIn = null;
-            _writer = null;
-            _currentPath = "";
+            // Only a start that got as far as storing its device resets the fields; after the busy
+            // check they still belong to the recording in progress.
+            if (ReferenceEquals(_waveIn, waveIn))
+            {
+                _waveIn = null;
+                _writer = null;
+                _currentPath = "";
+            }
         }
 
         try { writer?.Dispose(); } catch { }

@@ -130,9 +130,9 @@ internal sealed class DownloadProgressForm : WinForms.Form
 
     protected override void OnFormClosing(WinForms.FormClosingEventArgs e)
     {
-        // Closing by the title bar leaves DialogResult unset, so the transfer is cancelled here;
-        // OK and Cancel already went through their own paths.
-        if (DialogResult != WinForms.DialogResult.OK && DialogResult != WinForms.DialogResult.Cancel)
+        // A modal dialog closed by the title bar already reads Cancel here, so every close but a
+        // finished download cancels the transfer; a second Cancel after the button is harmless.
+        if (DialogResult != WinForms.DialogResult.OK)
             _cancellation.Cancel();
         base.OnFormClosing(e);
     }

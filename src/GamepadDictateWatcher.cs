@@ -535,13 +535,13 @@ internal sealed class GamepadDictateWatcher : IDisposable
         // Outside _gate (publish may log; must not hold the poll lock).
         if (pendingHint != null && pendingHintText.Length > 0)
         {
-            // Hints and capture results run on the poll thread, unlike the armed events that go
-            // through RaiseOnUiThread.
-            pendingHint(pendingHintText);
+            // Hints and capture results go through RaiseOnUiThread like the armed events, since
+            // their handlers update the Settings window.
+            RaiseOnUiThread(() => pendingHint(pendingHintText));
         }
 
         if (pendingCaptured != null)
-            pendingCaptured(capturedSlot, capturedChord, capturedLabel);
+            RaiseOnUiThread(() => pendingCaptured(capturedSlot, capturedChord, capturedLabel));
         // Keep polling thread free of WPF: hop to the UI dispatcher for every event.
         if (pendingToggle != null)
             RaiseOnUiThread(pendingToggle);
@@ -1039,6 +1039,7 @@ internal sealed class GamepadDictateWatcher : IDisposable
 
     public void Dispose()
     {
+        Thread? thread;
         lock (_gate)
         {
             if (_disposed)
@@ -1052,19 +1053,21 @@ internal sealed class GamepadDictateWatcher : IDisposable
             _captureOrder.Clear();
             _timer.Stop();
             _timer.Dispose();
-            var thread = _pollThread;
+            thread = _pollThread;
             _pollThread = null;
             _hid.Dispose();
             _hidPartner.Dispose();
-            // The join is skipped when Dispose runs on the poll thread itself, which could never
-            // join itself.
-            if (thread is not null && thread.IsAlive
-                && thread.ManagedThreadId != Environment.CurrentManagedThreadId)
-            {
-                // Let in-flight reads finish before teardown (loop also checks _disposed).
-                try { thread.Join(TimeSpan.FromMilliseconds(300)); }
-                catch { /* best-effort */ }
-            }
+        }
+
+        // The join runs after the lock is released, since the poll loop needs the lock to see
+        // _disposed and exit. It is skipped when Dispose runs on the poll thread itself, which
+        // could never join itself.
+        if (thread is not null && thread.IsAlive
+            && thread.ManagedThreadId != Environment.CurrentManagedThreadId)
+        {
+            // Let in-flight reads finish before teardown (loop also checks _disposed).
+            try { thread.Join(TimeSpan.FromMilliseconds(300)); }
+            catch { /* best-effort */ }
         }
     }
 

@@ -49,6 +49,11 @@ internal sealed class HotkeyForm : Form
 
     private bool _isTranscriptionPrimaryRegistered;
     private bool _isCtrlWindowsActive;
+    /// <summary>
+    /// True when Control completed the chord, so the system already saw the Windows key go down
+    /// and must see it go up too.
+    /// </summary>
+    private bool _isWindowsDownPassedThrough;
     private bool _isControlHeld;
     /// <summary>
     /// Static so the static IsWindowsKeyHeld can read it; bit 1 is left Windows and bit 2 is right
@@ -599,9 +604,10 @@ internal sealed class HotkeyForm : Form
         {
             var wasActive = _isCtrlWindowsActive;
             ReleaseChord();
-            // The Windows key-up is swallowed only when it ends an active chord, so the Start menu
-            // does not open after dictation; a plain Windows tap still passes through.
-            return isWindowsKey && wasActive;
+            // The Windows key-up is swallowed only when it ends an active chord whose Windows
+            // key-down was swallowed too, so the Start menu does not open after dictation; a plain
+            // Windows tap, or a Windows key pressed before Control, still passes through.
+            return isWindowsKey && wasActive && !_isWindowsDownPassedThrough;
         }
 
         // Fires once per chord; auto-repeated key-downs while the chord is held see the active
@@ -609,6 +615,7 @@ internal sealed class HotkeyForm : Form
         if (isKeyDown && !_isCtrlWindowsActive)
         {
             _isCtrlWindowsActive = true;
+            _isWindowsDownPassedThrough = !isWindowsKey;
             _holdChordStartedUtc = DateTime.UtcNow;
             _holdPressedFired = true;
             _chordReleaseTimer.Start();

@@ -294,7 +294,8 @@ internal sealed class JoyConHidReader : IDisposable
             {
                 if (_disposed) break;
                 stream = _stream;
-                if (stream is null) break;
+                // A reopen installs a new stream with its own thread; this one then ends.
+                if (stream is null || _thread != Thread.CurrentThread) break;
             }
 
             int n;
@@ -314,8 +315,11 @@ internal sealed class JoyConHidReader : IDisposable
             }
             catch
             {
-                // Unplug etc.: drop the connection.
-                lock (_gate) Close_NoLock();
+                // Unplug etc.: drop the connection, unless a reopen has already replaced it.
+                lock (_gate)
+                {
+                    if (_stream == stream) Close_NoLock();
+                }
                 break;
             }
 
@@ -324,7 +328,7 @@ internal sealed class JoyConHidReader : IDisposable
             {
                 // The stream may have been closed or replaced while Read was running outside the
                 // lock.
-                if (_stream is null || _disposed) break;
+                if (_stream != stream || _disposed) break;
                 var span = buf.AsSpan(0, Math.Min(n, buf.Length));
                 if (JoyConReport.TryParseDeviceInfoReply(span, out var side))
                 {

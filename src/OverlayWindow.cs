@@ -370,6 +370,7 @@ public partial class OverlayWindow : Window
             BeginAnimation(WidthProperty, null);
             BeginAnimation(LeftProperty, null);
             PillHost.BeginAnimation(WidthProperty, null);
+            PillStack.BeginAnimation(WidthProperty, null);
             Width = width;
             PillHost.Width = ActivePillWidth;
             PillStack.Width = ActiveWindowWidth;
@@ -588,6 +589,9 @@ public partial class OverlayWindow : Window
         {
             BeginAnimation(WidthProperty, null);
             BeginAnimation(HeightProperty, null);
+            // A finished width animation still holds PillStack.Width, so it is cleared before the
+            // widths below are set.
+            PillStack.BeginAnimation(WidthProperty, null);
             // Width is kept at least 1 DIP, since the placement helper may report 0 when nothing
             // is shown.
             Width = Math.Max(width, 1);

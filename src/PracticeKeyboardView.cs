@@ -113,8 +113,9 @@ public sealed class PracticeKeyboardView : FrameworkElement
 
         var inset = new Rect(14, 14, Math.Max(0, ActualWidth - 28), Math.Max(0, ActualHeight - 28));
         // 18 covers the four gaps of 4.5 between the five rows, so the rows fill the inset
-        // exactly.
-        var rowHeight = (inset.Height - 18) / 5;
+        // exactly. Before layout, or under 46 pixels high, the rows and keys collapse to zero
+        // rather than a negative size, which Rect refuses.
+        var rowHeight = Math.Max(0, (inset.Height - 18) / 5);
         for (var row = 0; row < 5; row++)
         {
             var rowKeys = _keys.Where(key => key.Row == row).ToArray();
@@ -122,7 +123,7 @@ public sealed class PracticeKeyboardView : FrameworkElement
             var gap = 4.5;
             // Key widths are given in units so that every row stretches to the full inset width; n
             // keys leave n - 1 gaps.
-            var unitWidth = (inset.Width - (rowKeys.Length - 1) * gap) / units;
+            var unitWidth = Math.Max(0, (inset.Width - (rowKeys.Length - 1) * gap) / units);
             var x = inset.X;
             var y = inset.Y + row * (rowHeight + gap);
             foreach (var key in rowKeys)

@@ -311,6 +311,45 @@ public sealed class InputLogicTests
         Assert.True(resolver.Step(Frame(), t.AddMilliseconds(450)).Pressed(GamepadBindSlot.Dictate));
     }
 
+    [Fact]
+    public void BindHintsFromThePollThreadReachTheWatchersContext()
+    {
+        var context = new QueueingContext();
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(context);
+        GamepadDictateWatcher watcher;
+        try
+        {
+            watcher = new GamepadDictateWatcher();
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+
+        using (watcher)
+        {
+            var testThread = Environment.CurrentManagedThreadId;
+            var hints = new List<(string Text, bool OnTestThread)>();
+            watcher.BindStatusChanged += hint => hints.Add((hint, Environment.CurrentManagedThreadId == testThread));
+            watcher.BeginBindCapture(GamepadBindSlot.Dictate);
+
+            // No controller is selected, so the poll thread's first hint says so; it must arrive
+            // as a post to the context, never as a call on the poll thread.
+            Assert.True(context.Posts.TryTake(out var post, TimeSpan.FromSeconds(5)));
+            post.Callback(post.State);
+            Assert.All(hints, hint => Assert.True(hint.OnTestThread));
+            Assert.StartsWith("No controller selected", hints[^1].Text);
+        }
+    }
+
+    private sealed class QueueingContext : SynchronizationContext
+    {
+        public System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback Callback, object? State)> Posts { get; } = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => Posts.Add((d, state));
+    }
+
     private static bool[] Frame(params int[] down)
     {
         var frame = new bool[XInputReader.ButtonCount];
