@@ -225,6 +225,8 @@ namespace VoiceInput.Windows
             }
             finally
             {
+                // A run that Dispose overtook stops the backend it stored after Dispose's own stop.
+                if (_disposed) await StopBackendAsync().ConfigureAwait(false);
                 _gate.Release();
             }
         }

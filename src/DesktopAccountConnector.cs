@@ -79,7 +79,9 @@ internal sealed class DesktopAccountConnector
                 try
                 {
                     var result = await _api.ExchangeDesktopAuthorizationAsync(apiBaseUrl, code, verifier, linked.Token);
-                    await WriteBrowserResponseAsync(stream, true, linked.Token);
+                    // The code is spent once exchanged, so a tab closed before the success page is
+                    // written must not cost the token.
+                    try { await WriteBrowserResponseAsync(stream, true, linked.Token); } catch (IOException) { }
                     return result.AccessToken;
                 }
                 catch

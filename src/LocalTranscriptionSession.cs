@@ -126,8 +126,13 @@ internal sealed class LocalTranscriptionSession
         await foreach (var chunk in _chunks.Reader.ReadAllAsync(_cancellation.Token))
         {
             // After the first failure, the rest of the queue is drained without transcribing, so
-            // later text never follows a gap.
-            if (_failure is not null) continue;
+            // later text never follows a gap; the drained files are deleted all the same.
+            if (_failure is not null)
+            {
+                TryDelete(chunk.Path);
+                _pendingPaths.TryRemove(chunk.Path, out _);
+                continue;
+            }
             try
             {
                 var result = await _service.TranscribeAsync(
@@ -148,7 +153,10 @@ internal sealed class LocalTranscriptionSession
             }
             catch (Exception error)
             {
+                // The failed chunk's audio is not tried again, so its file goes too.
                 _failure = error;
+                TryDelete(chunk.Path);
+                _pendingPaths.TryRemove(chunk.Path, out _);
             }
         }
     }

@@ -568,6 +568,8 @@ namespace VoiceInput.Windows
         {
             desired.OverlayX = _settings.OverlayX;
             desired.OverlayY = _settings.OverlayY;
+            // Read before the reload below, which makes _settings equal to desired.
+            var previousDevice = _settings.LocalComputeDevice;
 
             try
             {
@@ -589,7 +591,7 @@ namespace VoiceInput.Windows
             // The local model is reset when the device changed or Local mode is in use, so the
             // next local run reloads on the right runtime. TryApply false means a restart is
             // needed.
-            if (desired.LocalComputeDevice != _settings.LocalComputeDevice ||
+            if (previousDevice != _settings.LocalComputeDevice ||
                 _settings.TranscriptionMode == TranscriptionMode.Local)
             {
                 _localTranscription.Reset();
