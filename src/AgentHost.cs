@@ -130,6 +130,7 @@ namespace VoiceInput.Windows
         private async Task ApplyAsync(int generation, string backendId, AgentBackendContext context, bool enabled)
         {
             await _gate.WaitAsync().ConfigureAwait(false);
+            IAgentBackend created = null;
             try
             {
                 // A newer Apply or Dispose has superseded this run; leave state to the newer one.
@@ -156,6 +157,7 @@ namespace VoiceInput.Windows
                 AppErrorLog.Write("Agent", "Setup: started.");
 
                 IAgentBackend backend = _registry.Create(backendId);
+                created = backend;
                 if (backend == null)
                 {
                     SetStatus(AgentStatus.Failed);
@@ -225,8 +227,13 @@ namespace VoiceInput.Windows
             }
             finally
             {
-                // A run that Dispose overtook stops the backend it stored after Dispose's own stop.
-                if (_disposed) await StopBackendAsync().ConfigureAwait(false);
+                // A run that Dispose overtook stops the backend it created: Dispose's own stop may
+                // have come before the backend was stored, or before its server was started.
+                if (_disposed && created != null)
+                {
+                    _backend = created;
+                    await StopBackendAsync().ConfigureAwait(false);
+                }
                 _gate.Release();
             }
         }
